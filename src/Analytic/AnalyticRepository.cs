@@ -114,7 +114,7 @@ namespace TalvoVia.Core.Analytic
             using (var ctx = await m_dbRepo.GetCtx())
             {
                 // Both range ends are inclusive, and child filters are loaded with each row.
-                var qry = ctx.DB.GetTbl<AnalyticItem>().Where((obj) =>
+                IQueryable<AnalyticItem> qry = ctx.DB.GetTbl<AnalyticItem>().Where((obj) =>
                     obj.Key == stream.Key && obj.Time >= timeFrom && obj.Time <= timeTo
                     ).Include(obj => obj.Filters);
 
