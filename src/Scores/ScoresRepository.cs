@@ -86,10 +86,9 @@ namespace TalvoVia.Core.Scores
 
             IEnumerable<T> dbList = await tbl.ToListAsync();
             resPagingDTO.Items = dbList.Select(obj => (TR)obj.OnGetDTO()).ToArray();
-            // Position is rank on the board: with Pos 20 the first item gets 21. In search mode
-            // Pos is still added even though filtering happens later.
+            // Position is rank on the board: with Pos 20 the first item gets 21.
             for (int i = 0; i < resPagingDTO.Items.Length; i++)
-                resPagingDTO.Items[i].Position = i + reqDTO.Pos + 1;
+                resPagingDTO.Items[i].Position = i + (string.IsNullOrEmpty(reqDTO.Search) ? reqDTO.Pos : 0) + 1;
 
             await FillUserName(resPagingDTO.Items);
             if (!string.IsNullOrEmpty(reqDTO.Search))
