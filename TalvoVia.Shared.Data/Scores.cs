@@ -1,15 +1,11 @@
 namespace TalvoVia.Shared.Data;
 
-using System.ComponentModel.DataAnnotations.Schema;
-
 public class ScoreBase
 {
 	public int Id { get; set; }
 	public string UserId { get; set; }
 	public string BoardName { get; set; }
 	public float Score { get; set; }
-	/// <summary>The board's Id; a plain property, so the link survives an Update of a detached record.</summary>
-	public int LeaderboardId { get; set; }
 
 	public virtual ScoreResultDTO OnGetDTO() => new() { UserId = UserId, Score = Score };
 
@@ -24,7 +20,6 @@ public class Leaderboard<T> where T : ScoreBase
 	public float MinLimit { get; set; }
 	public float MaxLimit { get; set; }
 	public float InitialScore { get; set; }
-	[ForeignKey(nameof(ScoreBase.LeaderboardId))]
 	public List<T> Scores { get; set; }
 }
 
