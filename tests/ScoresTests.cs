@@ -29,7 +29,7 @@ public class ScoresTests
 		await using var server = new TestServer();
 		var admin = await server.As("admin");
 
-		Assert.Equal(["Main", "Weekly"], await admin.GetFromJsonAsync<string[]>("/Scores/boards"));
+		Assert.Equal(["Main", "Weekly"], (await admin.GetFromJsonAsync<string[]>("/Scores/boards"))!);
 	}
 
 	[Fact]
