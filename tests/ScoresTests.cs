@@ -58,12 +58,14 @@ public class ScoresTests
 	}
 
 	[Fact]
-	public async Task SetScore_SetsTheNamedUsersScore()
+	public async Task SetScore_SetsTheNamedUsersScore_NotForAPlayer()
 	{
 		await using var server = new TestServer();
 		var admin = await server.As("admin");
 
 		Assert.True(await admin.Post<bool>("/Scores/setscore", new { user = "2", boardName = "Main", score = 300 }));
+		var res = await (await server.As("alice")).PostAsJsonAsync("/Scores/setscore", new { user = "2", boardName = "Main", score = 999 });
+		Assert.Equal(HttpStatusCode.Forbidden, res.StatusCode);
 		Assert.Equal(300f, (await (await server.As("bob")).Post<ScoreResultDTO>("/Scores/get", "Main")).Score);
 	}
 

@@ -53,7 +53,7 @@ namespace TalvoVia.Core.Scores
         }
 
         [HttpPost("setscore")]
-        [DynamicAuthorize("TalvoViaUser")]
+        [DynamicAuthorize()]
         public async Task<ActionResult<bool>> SetScore(SetScoreRequestDTO scoreDTO)
         {
             try
