@@ -112,5 +112,8 @@ public class ScoresTests
 		var secondMatch = await All(Page(1, 1, "a"));
 		Assert.Equal(2, secondMatch.TotalCount);
 		Assert.Equal([("carol", 50f, 3)], Rows(secondMatch));
+		// A score whose user has no name does not match a search.
+		await (await server.As("admin")).Post<bool>("/Scores/setscore", new { user = "5", boardName = "Main", score = 10 });
+		Assert.Equal(2, (await All(Page(0, 10, "a"))).TotalCount);
 	}
 }

@@ -95,9 +95,8 @@ namespace TalvoVia.Core.Scores
             {
                 reqDTO.Search = reqDTO.Search.ToLower();
                 // Search runs after paging was skipped, so every score on the board is loaded and
-                // named before filtering; a row with no name from the user service has a null
-                // UserName here.
-                resPagingDTO.Items = resPagingDTO.Items.Where(obj => obj.UserName.ToLower().Contains(reqDTO.Search)).ToArray();
+                // named before filtering; a row with no name from the user service does not match.
+                resPagingDTO.Items = resPagingDTO.Items.Where(obj => obj.UserName?.ToLower().Contains(reqDTO.Search) == true).ToArray();
                 // In search mode the total is the number of matching names, taken before Skip/Take
                 // so the pager sees the full match count.
                 resPagingDTO.TotalCount = resPagingDTO.Items.Length;
