@@ -37,8 +37,7 @@ public class GameDataController : ControllerBase
 		if (repo == null) return false;
 
 		var sUserId = User.FindFirstValue(ClaimTypes.NameIdentifier);
-		var x = await repo.SetDataAsync(sUserId, data.Key, data.Data);
-		return x;
+		return await repo.SetDataAsync(sUserId, data.Key, data.Data);
 	}
 
 	[HttpPost("get")]
@@ -50,8 +49,7 @@ public class GameDataController : ControllerBase
 		if (repo == null) return BadRequest();
 
 		var sUserId = User.FindFirstValue(ClaimTypes.NameIdentifier);
-		var x = await repo.GetDataAsync(sUserId, data.Key);
-		return x;
+		return await repo.GetDataAsync(sUserId, data.Key);
 	}
 
 	[HttpPost]
@@ -64,7 +62,6 @@ public class GameDataController : ControllerBase
 		if (repo == null) return null;
 
 		var sUserId = User.FindFirstValue(ClaimTypes.NameIdentifier);
-		var x = await repo.GetDataKeysAsync(sUserId);
-		return x;
+		return await repo.GetDataKeysAsync(sUserId);
 	}
 }

@@ -19,9 +19,9 @@ public class GameDataRepoProvider
 		if (string.IsNullOrEmpty(sDataType) || repoType == null)
 			throw new ArgumentException($"Data type or repo not provided!");
 
-		if(Singleton.m_mapData2Repo.TryGetValue(sDataType, out var x))
+		if(Singleton.m_mapData2Repo.TryGetValue(sDataType, out var registeredType))
 		{
-			if (x == repoType) return;
+			if (registeredType == repoType) return;
 			throw new ArgumentException($"Data type [{sDataType}] already registered!");
 		}
 
@@ -36,7 +36,7 @@ public class GameDataRepoProvider
 		if(!Singleton.m_mapData2Repo.TryGetValue(sDataType, out var type))
 			return null;
 
-		return ((IGameDataBaseRepository?)service.GetService(type))!;
+		return (IGameDataBaseRepository?)service.GetService(type);
 	}
 
 	Dictionary<string, Type> m_mapData2Repo = new();
