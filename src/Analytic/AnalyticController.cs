@@ -47,8 +47,7 @@ public class AnalyticController : ControllerBase
 	{
 		try
 		{
-			var res = await m_analyticRepo.Query(query);
-			return res;
+			return await m_analyticRepo.Query(query);
 		}
 		catch (Exception e)
 		{
@@ -62,8 +61,7 @@ public class AnalyticController : ControllerBase
 	{
 		try
 		{
-			var res = await m_analyticRepo.Categorize(query);
-			return res;
+			return await m_analyticRepo.Categorize(query);
 		}
 		catch (Exception e)
 		{
@@ -77,8 +75,7 @@ public class AnalyticController : ControllerBase
 	{
 		try
 		{
-			var res = await m_analyticRepo.GetInfo();
-			return res;
+			return await m_analyticRepo.GetInfo();
 		}
 		catch (Exception e)
 		{

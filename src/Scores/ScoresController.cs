@@ -27,8 +27,7 @@ namespace TalvoVia.Core.Scores
             try
             {
                 string sUserId = User.FindFirstValue(ClaimTypes.NameIdentifier);
-                TR result = await m_repo.GetScoreAsync(sUserId, sBoardName);
-                return result;
+                return await m_repo.GetScoreAsync(sUserId, sBoardName);
             }
             catch (Exception)
             {
@@ -43,8 +42,7 @@ namespace TalvoVia.Core.Scores
             try
             {
                 string sUserId = User.FindFirstValue(ClaimTypes.NameIdentifier); 
-                bool result = await m_repo.UpdtScoreAsync(sUserId, scoreDTO);
-                return result;
+                return await m_repo.UpdtScoreAsync(sUserId, scoreDTO);
             }
             catch (Exception)
             {
@@ -58,8 +56,7 @@ namespace TalvoVia.Core.Scores
         {
             try
             {
-                bool result = await m_repo.UpdtScoreAsync(scoreDTO.User, scoreDTO);
-                return result;
+                return await m_repo.UpdtScoreAsync(scoreDTO.User, scoreDTO);
             }
             catch (Exception)
             {
@@ -74,8 +71,7 @@ namespace TalvoVia.Core.Scores
             try
             {
                 string sUserId = User.FindFirstValue(ClaimTypes.NameIdentifier);
-                var result = await m_repo.GetScoresAsync(sUserId, reqDTO);
-                return result;
+                return await m_repo.GetScoresAsync(sUserId, reqDTO);
             }
             catch(Exception)
             {
@@ -89,9 +85,7 @@ namespace TalvoVia.Core.Scores
         {
             try
             {
-                var result = await m_repo.GetBoardsAsync();
-
-                return result;
+                return await m_repo.GetBoardsAsync();
             }
             catch (Exception e)
             {
