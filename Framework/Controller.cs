@@ -44,8 +44,3 @@ public class DynamicControllerProvider : IApplicationFeatureProvider<ControllerF
 		}
 	}
 }
-
-public static class ControllerUtils
-{
-	public static string? GetRemoteIPAddress(ControllerBase controller) => controller.HttpContext.Connection.RemoteIpAddress?.ToString();
-}

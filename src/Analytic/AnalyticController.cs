@@ -28,7 +28,6 @@ public class AnalyticController : ControllerBase
 		// Any repository failure is returned as a bad request carrying the exception message.
 		try
 		{
-			var sRemoteIP = ControllerUtils.GetRemoteIPAddress(this);
 			await m_analyticRepo.Record(data);
 			return Ok();
 		}
