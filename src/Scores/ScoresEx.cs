@@ -31,7 +31,7 @@ namespace TalvoVia.Core.Scores
             where T : ScoreBase, new()
             where TR : ScoreResultDTO
         {
-            string x = conf[TableNameKey];
+            string sTableName = conf[TableNameKey];
 
             List<Leaderboard<T>> lb = new List<Leaderboard<T>>();
 
@@ -67,7 +67,7 @@ namespace TalvoVia.Core.Scores
                 i++;
             }
 
-            AddLeaderboard<T, TR>(services, x, lb.ToArray());
+            AddLeaderboard<T, TR>(services, sTableName, lb.ToArray());
         }
 
         public static void AddLeaderboard<T, TR>(this IServiceCollection services, string sTableName, params Leaderboard<T>[] initialBoards)

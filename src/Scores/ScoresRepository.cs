@@ -62,8 +62,7 @@ namespace TalvoVia.Core.Scores
             foreach (PropertyInfo obj in propInfos.Where(obj => typeof(IEnumerable).IsAssignableFrom(obj.PropertyType) && obj.PropertyType != typeof(string)))
                 tbl = tbl.Include(obj.Name);
 
-            T dbScore = await tbl.FirstOrDefaultAsync(obj => obj.UserId == sUserId && obj.BoardName == sBoardName);
-            return dbScore;
+            return await tbl.FirstOrDefaultAsync(obj => obj.UserId == sUserId && obj.BoardName == sBoardName);
         }
 
         public async Task<ScorePaginationResultHelperDTO<TR>> GetScoresAsync(string sUserId, ScoresRequestDTO reqDTO)
@@ -109,8 +108,7 @@ namespace TalvoVia.Core.Scores
         public async Task<string[]> GetBoardsAsync()
         {
             using var dbCtx = await m_dbRepo.GetCtx();
-            string[] boards = await dbCtx.DB.GetTbl<Leaderboard<T>>().Select(obj => obj.Name!).ToArrayAsync();
-            return boards;
+            return await dbCtx.DB.GetTbl<Leaderboard<T>>().Select(obj => obj.Name!).ToArrayAsync();
         }
 
         public async Task<bool> UpdtScoreAsync(string sUserId, ScoreDTO score)
