@@ -11,8 +11,7 @@ namespace TalvoVia.Core.Version
 
         public SrvVersionRepository(IConfiguration config)
         {
-            string temp = config[SrvVersionKey];
-            string[] vs = temp.Split('.');
+            string[] vs = config[SrvVersionKey].Split('.');
             m_version = new();
             m_version.Major = int.Parse(vs[0]);
             if (vs.Length>1)
